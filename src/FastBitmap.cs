@@ -210,9 +210,9 @@ namespace DllFastBitmap
             // Exceptions are written to the console and not rethrown.
             try
             {
-                // Only 32bppArgb, 32bppPArgb and 24bppRgb are written; for any other format the
-                // pixel memory is left unchanged.
-                if (_bitmapData.PixelFormat == PixelFormat.Format32bppArgb || _bitmapData.PixelFormat == PixelFormat.Format32bppPArgb)
+                // Only 32bppArgb, 32bppRgb, 32bppPArgb and 24bppRgb are written; for any other format
+                // the pixel memory is left unchanged.
+                if (_bitmapData.PixelFormat == PixelFormat.Format32bppArgb || _bitmapData.PixelFormat == PixelFormat.Format32bppRgb || _bitmapData.PixelFormat == PixelFormat.Format32bppPArgb)
                 {
                     byte* p = (byte*)(void*)_bitmapData.Scan0 + y * _bitmapData.Stride + x * 4;
                     p[0] = c.B;

@@ -29,6 +29,7 @@ namespace DllFastBitmap.Tests
 
         [Theory]
         [InlineData(PixelFormat.Format32bppArgb)]
+        [InlineData(PixelFormat.Format32bppRgb)]
         public void SetPixelFromAColorWritesA32bppBitmap(PixelFormat format)
         {
             using (FastBitmap fb = new FastBitmap(2, 2, format))
