@@ -207,7 +207,8 @@ namespace DllFastBitmap
             if (y < 0) { y = 0; }
             if (y >= _bitmap.Height - 1) { y = _bitmap.Height - 1; }
 
-            // Exceptions are written to the console and not rethrown.
+            // Exceptions are written to the console and rethrown, so a write that fails is not
+            // taken for done.
             try
             {
                 // Only 32bppArgb, 32bppRgb, 32bppPArgb and 24bppRgb are written; for any other format
@@ -231,6 +232,7 @@ namespace DllFastBitmap
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message + ex.StackTrace);
+                throw;
             }
         }
 
