@@ -115,7 +115,7 @@ namespace DllFastBitmap
             if (y >= _bitmap.Height - 1) { y = _bitmap.Height - 1; }
 
             byte* p = (byte*)(void*)_bitmapData.Scan0 + y * _bitmapData.Stride + x * 4;
-            return Color.FromArgb((int)p[3], (int)p[2], (int)p[1], (int)p[0]);
+            return Color.FromArgb(p[3], p[2], p[1], p[0]);
         }
 
         /// <summary>
@@ -135,14 +135,14 @@ namespace DllFastBitmap
             if (_bitmapData.PixelFormat == PixelFormat.Format32bppArgb || _bitmapData.PixelFormat == PixelFormat.Format32bppRgb || _bitmapData.PixelFormat == PixelFormat.Format32bppPArgb)
             {
                 byte* p = (byte*)(void*)_bitmapData.Scan0 + y * _bitmapData.Stride + x * 4;
-                return Color.FromArgb((int)p[3], (int)p[2], (int)p[1], (int)p[0]);
+                return Color.FromArgb(p[3], p[2], p[1], p[0]);
             }
             else if (_bitmapData.PixelFormat == PixelFormat.Format24bppRgb)
             {
                 byte* p = (byte*)(void*)_bitmapData.Scan0 + y * _bitmapData.Stride + x * 3;
                 // The 24bpp layout has no alpha byte, so the three-argument FromArgb gives alpha
                 // 255.
-                return Color.FromArgb((int)p[2], (int)p[1], (int)p[0]);
+                return Color.FromArgb(p[2], p[1], p[0]);
             }
             return Color.Empty;
         }
