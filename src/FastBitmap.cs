@@ -98,7 +98,7 @@ namespace DllFastBitmap
 
             // Stride is used for the row offset because rows can be padded. At 24bpp a 10-pixel
             // row needs 30 bytes but its stride is 32, so y * Width * 3 would drift.
-            byte* p = (byte*)(void*)scan0 + y * stride + x * 4;
+            byte* p = (byte*)scan0 + y * stride + x * 4;
             // Pixels sit in memory in B, G, R, A order, so index 3 is alpha and index 0 is blue.
             aa = p[3];
             rr = p[2];
@@ -114,7 +114,7 @@ namespace DllFastBitmap
             if (y < 0) { y = 0; }
             if (y >= _bitmap.Height - 1) { y = _bitmap.Height - 1; }
 
-            byte* p = (byte*)(void*)_bitmapData.Scan0 + y * _bitmapData.Stride + x * 4;
+            byte* p = (byte*)_bitmapData.Scan0 + y * _bitmapData.Stride + x * 4;
             return Color.FromArgb(p[3], p[2], p[1], p[0]);
         }
 
@@ -134,12 +134,12 @@ namespace DllFastBitmap
             // Only 32bpp and 24bpp formats are read; any other format returns Color.Empty.
             if (_bitmapData.PixelFormat == PixelFormat.Format32bppArgb || _bitmapData.PixelFormat == PixelFormat.Format32bppRgb || _bitmapData.PixelFormat == PixelFormat.Format32bppPArgb)
             {
-                byte* p = (byte*)(void*)_bitmapData.Scan0 + y * _bitmapData.Stride + x * 4;
+                byte* p = (byte*)_bitmapData.Scan0 + y * _bitmapData.Stride + x * 4;
                 return Color.FromArgb(p[3], p[2], p[1], p[0]);
             }
             else if (_bitmapData.PixelFormat == PixelFormat.Format24bppRgb)
             {
-                byte* p = (byte*)(void*)_bitmapData.Scan0 + y * _bitmapData.Stride + x * 3;
+                byte* p = (byte*)_bitmapData.Scan0 + y * _bitmapData.Stride + x * 3;
                 // The 24bpp layout has no alpha byte, so the three-argument FromArgb gives alpha
                 // 255.
                 return Color.FromArgb(p[2], p[1], p[0]);
@@ -161,7 +161,7 @@ namespace DllFastBitmap
 
             // This writes 4 bytes at x * 4 whatever the pixel format is, so the bitmap must be
             // 32bpp.
-            byte* p = (byte*)(void*)_bitmapData.Scan0 + y * _bitmapData.Stride + x * 4;
+            byte* p = (byte*)_bitmapData.Scan0 + y * _bitmapData.Stride + x * 4;
             p[0] = c.B;
             p[1] = c.G;
             p[2] = c.R;
@@ -186,7 +186,7 @@ namespace DllFastBitmap
             if (y >= _bitmap.Height - 1) { y = _bitmap.Height - 1; }
 
 
-            byte* p = (byte*)(void*)scan0 + y * stride + x * 4;
+            byte* p = (byte*)scan0 + y * stride + x * 4;
             p[0] = bb;
             p[1] = gg;
             p[2] = rr;
@@ -215,7 +215,7 @@ namespace DllFastBitmap
                 // the pixel memory is left unchanged.
                 if (_bitmapData.PixelFormat == PixelFormat.Format32bppArgb || _bitmapData.PixelFormat == PixelFormat.Format32bppRgb || _bitmapData.PixelFormat == PixelFormat.Format32bppPArgb)
                 {
-                    byte* p = (byte*)(void*)_bitmapData.Scan0 + y * _bitmapData.Stride + x * 4;
+                    byte* p = (byte*)_bitmapData.Scan0 + y * _bitmapData.Stride + x * 4;
                     p[0] = c.B;
                     p[1] = c.G;
                     p[2] = c.R;
@@ -223,7 +223,7 @@ namespace DllFastBitmap
                 }
                 else if (_bitmapData.PixelFormat == PixelFormat.Format24bppRgb)
                 {
-                    byte* p = (byte*)(void*)_bitmapData.Scan0 + y * _bitmapData.Stride + x * 3;
+                    byte* p = (byte*)_bitmapData.Scan0 + y * _bitmapData.Stride + x * 3;
                     p[0] = c.B;
                     p[1] = c.G;
                     p[2] = c.R;
